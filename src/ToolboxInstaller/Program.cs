@@ -313,8 +313,7 @@ namespace ToolboxInstaller
 					}
 				}
 
-				dte = Activator.CreateInstance(
-					Type.GetTypeFromProgID(dteProgID), true) as EnvDTE.DTE;
+				dte = VSIntegrationDotNet.CreateDTE(dteProgID) as EnvDTE.DTE;
 				if (dte == null)
 				{
 					throw new InvalidOperationException();

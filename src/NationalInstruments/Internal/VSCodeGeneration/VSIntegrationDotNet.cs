@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Microsoft.VisualBasic;
+using Process = System.Diagnostics.Process;
 
 namespace NationalInstruments.Internal.VSCodeGeneration
 {
