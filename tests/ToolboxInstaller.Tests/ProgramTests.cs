@@ -96,9 +96,7 @@ namespace ToolboxInstaller.Tests
         public void FailuresAreReportedAndLeaveNoFlag()
         {
             SetUp("16.0", "10.0");
-            string notAnAssembly = Path.Combine(Path.GetTempPath(), "NotAnAssembly.dll");
-            File.WriteAllText(notAnAssembly, "not an assembly");
-            Assert.Equal(1, Run(notAnAssembly, "2019", "19.0"));
+            Assert.Equal(1, Run(NotAnAssembly(), "2019", "19.0"));
             Assert.Null(Registry.GetValue(cFlagKey + "19.0", "NotAnAssembly.dll16.0", null));
 
             Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\VisualStudio\10.0", true).DeleteValue("VisualStudioLocation");
@@ -140,10 +138,7 @@ namespace ToolboxInstaller.Tests
         public void AllVersionsCountsTheFailedVersions()
         {
             SetUp("15.0", "16.0");
-            string notAnAssembly = Path.Combine(Path.GetTempPath(), "NotAnAssembly.dll");
-            File.WriteAllText(notAnAssembly, "not an assembly");
-
-            Assert.Equal(2, Run(notAnAssembly, "AllVersions", "19.0"));
+            Assert.Equal(2, Run(NotAnAssembly(), "AllVersions", "19.0"));
         }
 
         [Fact]

@@ -93,6 +93,16 @@ namespace ToolboxInstaller.Tests
             }
         }
 
+        /// <summary>
+        /// A .dll file that is no assembly.
+        /// </summary>
+        protected static string NotAnAssembly()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "NotAnAssembly.dll");
+            File.WriteAllText(path, "not an assembly");
+            return path;
+        }
+
         protected static object Flag(string version, string keyName = "19.0")
         {
             return Registry.GetValue(cFlagKey + keyName, ControlsFile + version, null);
