@@ -1,7 +1,8 @@
 // Stand-in for vswhere.exe, Visual Studio's locator. It lists the instances of the plain file
-// instances.txt beside it (beside the file itself, not a link to it), one a line: installation version, product id, installation path,
-// separated by tabs. It takes -nologo, -version [low,high), -products id... and -property name,
-// and prints that property of each instance that matches, one a line.
+// instances.txt beside it (beside the file itself, not a link to it), one a line: installation
+// version, product id, installation path, separated by tabs. It takes -nologo, -version
+// [low,high), -products id... and -property name, and prints that property of each instance
+// that matches, one a line.
 using System;
 using System.Collections.Generic;
 using System.IO;
