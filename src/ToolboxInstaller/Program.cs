@@ -10,19 +10,23 @@ namespace ToolboxInstaller
 {
 	/// <summary>
 	/// Opens a throwaway C# project in the IDE so the toolbox has a project context when controls
-	/// are added. Dispose closes the solution without saving.
+	/// are added. Dispose closes the solution without saving and deletes the project's folder.
 	/// </summary>
 	internal class DummySolution : IDisposable
 	{
 		EnvDTE80.Solution2 m_solution;
 		EnvDTE.Project m_proj;
+		string m_projFullName;
 
 		public DummySolution(EnvDTE.DTE dte)
 		{
-			// The temp file name only supplies a unique base name. The project itself goes into a
-			// folder of that name under the temp path, not into the file.
-			string solutionFullName = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+			// The temp file name only supplies a unique base name, so the file is deleted. The project
+			// itself goes into a folder of that name under the temp path, which Dispose deletes.
+			string tempFileName = Path.GetTempFileName();
+			File.Delete(tempFileName);
+			string solutionFullName = Path.GetFileNameWithoutExtension(tempFileName);
 			string projFullName = Path.Combine(Path.GetTempPath(), solutionFullName);
+			m_projFullName = projFullName;
 			m_solution = dte.Solution as EnvDTE80.Solution2;
 			// C# template for now (but toolbox controls should work for any .NET language).
 			// VB template doesn't work due to Project type being missing in VB projects.
@@ -38,6 +42,7 @@ namespace ToolboxInstaller
 			{
 				m_solution.Close(false);		// This implicitly also removes the dummy project from .sln.
 				m_solution = null;
+				Directory.Delete(m_projFullName, true);
 			}
 			m_proj = null;
 		}
@@ -72,8 +77,8 @@ namespace ToolboxInstaller
 		}
 
 		/// <summary>
-		/// Sets the flag to 0 under every product-version subkey that already has it. Subkeys
-		/// without the value are left untouched rather than created.
+		/// Sets the flag to 0 under every product-version subkey, or subkey of it, that already
+		/// has it. Subkeys without the value are left untouched rather than created.
 		/// </summary>
 		static private void MarkVSToolBoxAsUninstalledForAllTSVersions(string vsVersion, string assemblyName)
 		{
@@ -81,12 +86,19 @@ namespace ToolboxInstaller
 			if (TestStandCurrentUserKey != null)
 			{
 				string desiredKey = Path.GetFileName(assemblyName) + vsVersion;
-				string[] versionSubKeyNames = TestStandCurrentUserKey.GetSubKeyNames();
-				foreach (string versionSubKeyName in versionSubKeyNames)
+				List<string> versionSubKeyNames = new List<string>(TestStandCurrentUserKey.GetSubKeyNames());
+				for (int i = 0; i < versionSubKeyNames.Count; i++)
 				{
+					string versionSubKeyName = versionSubKeyNames[i];
 					// This assumes every subkey listed above can still be opened writable. A null
 					// result here would throw in the next line.
 					RegistryKey VSSubKey = TestStandCurrentUserKey.OpenSubKey(versionSubKeyName, true);
+					// A key name with a sub-path after the version, such as "19.0\\Foo", holds its flag
+					// in a subkey, so the subkeys are searched too.
+					foreach (string subKeyName in VSSubKey.GetSubKeyNames())
+					{
+						versionSubKeyNames.Add(versionSubKeyName + "\\" + subKeyName);
+					}
 					string[] valueNames = VSSubKey.GetValueNames();
 					foreach (string valueName in valueNames)
 					{
@@ -96,7 +108,9 @@ namespace ToolboxInstaller
 							break;
 						}
 					}
+					VSSubKey.Close();
 				}
+				TestStandCurrentUserKey.Close();
 			}
 		}
 		/// <summary>
@@ -112,6 +126,7 @@ namespace ToolboxInstaller
 			if (vsKey != null)
 			{
 				documentsPathForVS = vsKey.GetValue("VisualStudioLocation") as String;
+				vsKey.Close();
 			}
 			return documentsPathForVS;
 		}

@@ -23,7 +23,7 @@ namespace ToolboxInstaller.Tests
         public void InstallsDirectlyIntoTheTabWithADummyProject()
         {
             SetUp("16.0");
-            string[] tempFolders = Directory.GetDirectories(Path.GetTempPath());
+            string[] tempEntries = Directory.GetFileSystemEntries(Path.GetTempPath());
             Assert.Equal(0, Run(Controls, "2019", "19.0"));
             Registry.SetValue(cUserKey + @"16.0\Toolbox\TestStand", "Stale", "Old.dll");
 
@@ -31,7 +31,7 @@ namespace ToolboxInstaller.Tests
 
             Assert.Equal(cComponents, Tab("16.0"));
             Assert.Equal(1, Flag("16.0"));
-            Assert.Contains(Directory.GetDirectories(Path.GetTempPath()).Except(tempFolders), folder => File.Exists(folder + ".tmp"));
+            Assert.DoesNotContain(Directory.GetFileSystemEntries(Path.GetTempPath()).Except(tempEntries), entry => Path.GetFileName(entry).StartsWith("tmp"));
         }
 
         [Fact]
@@ -67,14 +67,14 @@ namespace ToolboxInstaller.Tests
         public void UninstallClearsTheFlagOfEveryProductVersionThatHeldIt()
         {
             SetUp("16.0");
-            Assert.Equal(0, Run(Controls, "2019", "19.0"));
+            Assert.Equal(0, Run(Controls, "2019", @"19.0\Foo"));
             Registry.SetValue(cFlagKey + "20.0", ControlsFile + "16.0", 1);
             Registry.CurrentUser.CreateSubKey(@"Software\National Instruments\TestStand\21.0").Close();
 
             Assert.Equal(0, Run(Controls, "2019", "20.0", "unregister"));
 
             Assert.Null(Tab("16.0"));
-            Assert.Equal(0, Flag("16.0", "19.0"));
+            Assert.Equal(0, Flag("16.0", @"19.0\Foo"));
             Assert.Equal(0, Flag("16.0", "20.0"));
             Assert.Null(Flag("16.0", "21.0"));
         }

@@ -155,6 +155,8 @@ namespace NationalInstruments.Internal.VSCodeGeneration
                     String radical = prc.StandardOutput.ReadLine();
                     propertyPaths.Add(radical);
                 }
+                prc.WaitForExit();
+                prc.Dispose();
             }
 
             return propertyPaths;
@@ -426,11 +428,11 @@ namespace NationalInstruments.Internal.VSCodeGeneration
                 // process allows 9.0 except for managed debugging.
                 if (System.Environment.Is64BitProcess)
                 {
-                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2015, new VsMinVersionInfo(cVisualStudioVersion_2010));	// TestStand 2016
+                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2017, new VsMinVersionInfo(cVisualStudioVersion_2010));	// TestStand 2016
                 }
                 else
                 {
-                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2015, new VsMinVersionInfo(cVisualStudioVersion_2008, cVisualStudioVersion_2010, cVisualStudioVersion_2008));	// TestStand 2016
+                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2017, new VsMinVersionInfo(cVisualStudioVersion_2008, cVisualStudioVersion_2010, cVisualStudioVersion_2008));	// TestStand 2016
                 }
                 vSMinSupportedVersionInfoMapList.Add("5.0", new VsMinVersionInfo(cVisualStudioVersion_2005, cVisualStudioVersion_2010, cVisualStudioVersion_2005));	// TestStand 2013 SP1 and all TS2012 versions
                 vSMinSupportedVersionInfoMapList.Add("4.2", new VsMinVersionInfo(cVisualStudioVersion_2005, cVisualStudioVersion_2005, cVisualStudioVersion_2003)); // TestStand 2010 and all TS4.1 versions
