@@ -55,11 +55,11 @@ namespace NationalInstruments.Internal.VSCodeGeneration
         public static String VsWhere_Path()
         {
             // Will always be 32bit due to x86 in path
-            string pF8 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-            string vswhere = System.IO.Path.Combine(pF8, @"Microsoft Visual Studio\Installer\vswhere.exe");
+            string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            string vswhere = System.IO.Path.Combine(programFilesX86, @"Microsoft Visual Studio\Installer\vswhere.exe");
             if (!System.IO.File.Exists(vswhere))
             {
-                // Also checks the possibility of not even having pF8 set, which would make it a relative path
+                // Also checks the possibility of not even having programFilesX86 set, which would make it a relative path
                 vswhere = @"";
             }
 
@@ -152,8 +152,7 @@ namespace NationalInstruments.Internal.VSCodeGeneration
                 prc.Start();
                 while (!prc.StandardOutput.EndOfStream)
                 {
-                    String radical = prc.StandardOutput.ReadLine();
-                    propertyPaths.Add(radical);
+                    propertyPaths.Add(prc.StandardOutput.ReadLine());
                 }
                 prc.WaitForExit();
                 prc.Dispose();
@@ -385,7 +384,7 @@ namespace NationalInstruments.Internal.VSCodeGeneration
             }
         }
 
-        private class VersionComparerDecending : IComparer<string>
+        private class VersionComparerDescending : IComparer<string>
         {
             public int Compare(string lhs, string rhs)
             {
@@ -402,37 +401,37 @@ namespace NationalInstruments.Internal.VSCodeGeneration
             // Initialize the VS min supported info to be valid for VS > TS 2017
             // 4.1 is no longer supported and so falls back to this case (the default which is equivalent to 4.2).
             // VS was disabled in VS2018 and TS65 b/c of NET 3.5 issue
-            var vSMinSupportedVersionInfoMap = new VsMinVersionInfo(cVisualStudioVersion_2015);
+            var vsMinSupportedVersionInfo = new VsMinVersionInfo(cVisualStudioVersion_2015);
 
             // An empty product version uses the newest minimum, 14.0.
             if (String.IsNullOrEmpty(tsVersion))
             {
                 // For AI3, use the value that's up-to-date with the latest VS and TS versions (obviously)
-                minVS = vSMinSupportedVersionInfoMap.GetMinSupportedVersion(operation, isForManagedCode);
+                minVS = vsMinSupportedVersionInfo.GetMinSupportedVersion(operation, isForManagedCode);
             }
             else
             {
                 // The array needs to be sorted from highest TS version supported to lowest
-                var vSMinSupportedVersionInfoMapList = new SortedList<string, VsMinVersionInfo>(new VersionComparerDecending())
+                var vSMinSupportedVersionInfoMapList = new SortedList<string, VsMinVersionInfo>(new VersionComparerDescending())
                 {
-                    { "21.0", vSMinSupportedVersionInfoMap },
+                    { "21.0", vsMinSupportedVersionInfo },
                     
                     // There will be AI7.x patch updates for VS2013 and TS2015, hence 2 keys for this version
                     { "20.0", new VsMinVersionInfo(cVisualStudioVersion_2013) },	// TestStand 2015
                     { "19.0", new VsMinVersionInfo(cVisualStudioVersion_2013) },	// TestStand 2013
                     { "17.0", new VsMinVersionInfo(cVisualStudioVersion_2012) },	// TestStand 2012
-                    { cVisualStudioVersion_2019, new VsMinVersionInfo(cVisualStudioVersion_2010) },	// TestStand 2018
+                    { "16.0", new VsMinVersionInfo(cVisualStudioVersion_2010) },	// TestStand 2018
                 };
 
                 // For key 15.0, a 64-bit process uses 10.0 as the minimum everywhere. A 32-bit
                 // process allows 9.0 except for managed debugging.
                 if (System.Environment.Is64BitProcess)
                 {
-                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2017, new VsMinVersionInfo(cVisualStudioVersion_2010));	// TestStand 2016
+                    vSMinSupportedVersionInfoMapList.Add("15.0", new VsMinVersionInfo(cVisualStudioVersion_2010));	// TestStand 2016
                 }
                 else
                 {
-                    vSMinSupportedVersionInfoMapList.Add(cVisualStudioVersion_2017, new VsMinVersionInfo(cVisualStudioVersion_2008, cVisualStudioVersion_2010, cVisualStudioVersion_2008));	// TestStand 2016
+                    vSMinSupportedVersionInfoMapList.Add("15.0", new VsMinVersionInfo(cVisualStudioVersion_2008, cVisualStudioVersion_2010, cVisualStudioVersion_2008));	// TestStand 2016
                 }
                 vSMinSupportedVersionInfoMapList.Add("5.0", new VsMinVersionInfo(cVisualStudioVersion_2005, cVisualStudioVersion_2010, cVisualStudioVersion_2005));	// TestStand 2013 SP1 and all TS2012 versions
                 vSMinSupportedVersionInfoMapList.Add("4.2", new VsMinVersionInfo(cVisualStudioVersion_2005, cVisualStudioVersion_2005, cVisualStudioVersion_2003)); // TestStand 2010 and all TS4.1 versions
