@@ -24,16 +24,16 @@ namespace ToolboxInstaller
 			// itself goes into a folder of that name under the temp path, which Dispose deletes.
 			string tempFileName = Path.GetTempFileName();
 			File.Delete(tempFileName);
-			string solutionFullName = Path.GetFileNameWithoutExtension(tempFileName);
-			string projFullName = Path.Combine(Path.GetTempPath(), solutionFullName);
+			string solutionName = Path.GetFileNameWithoutExtension(tempFileName);
+			string projFullName = Path.Combine(Path.GetTempPath(), solutionName);
 			m_projFullName = projFullName;
 			m_solution = dte.Solution as EnvDTE80.Solution2;
 			// C# template for now (but toolbox controls should work for any .NET language).
 			// VB template doesn't work due to Project type being missing in VB projects.
-			string tmp = m_solution.GetProjectTemplate("WindowsApplication.zip", "CSharp");	
+			string templatePath = m_solution.GetProjectTemplate("WindowsApplication.zip", "CSharp");	
 			// Even in C# this doesn't create the same Project type as TS projects, but somehow
 			// it still makes the controls available, albeit with slightly altered namespace.
-			m_proj = m_solution.AddFromTemplate(tmp, projFullName, "DummyProjectToAddTSControls", false);
+			m_proj = m_solution.AddFromTemplate(templatePath, projFullName, "DummyProjectToAddTSControls", false);
 		}
 
 		public void Dispose()
@@ -280,7 +280,7 @@ namespace ToolboxInstaller
 					retval = InstallForSpecificVersion(assemblyName, dteShortVersion, keyName, registerAssembly, log);
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				retval = 1;
 			}
@@ -334,9 +334,7 @@ namespace ToolboxInstaller
 					throw new InvalidOperationException();
 				}
 
-				EnvDTE.Window toolbox = null;
-
-				toolbox = dte.Windows.Item(EnvDTEConstants.vsWindowKindToolbox);
+				EnvDTE.Window toolbox = dte.Windows.Item(EnvDTEConstants.vsWindowKindToolbox);
 				if (toolbox == null)
 					return 1;
 
@@ -392,13 +390,13 @@ namespace ToolboxInstaller
 
 						if (registerAssembly)
 						{
-							DummySolution dummyDTE = null;
+							DummySolution dummySolution = null;
 							try
 							{
 								// only need to create the dummy solution, which results in the vbproject for a .ts project type being loaded
 								if (isGreaterThanOrEqualTo2013)
 								{
-									dummyDTE = new DummySolution(dte);
+									dummySolution = new DummySolution(dte);
 
 									// don't know why, but we need to activate the tab again after creating a dummy project, otherwise the controls won't be added to the tab
 									tab.Activate();
@@ -410,9 +408,9 @@ namespace ToolboxInstaller
 							}
 							finally
 							{
-								if (dummyDTE != null)
+								if (dummySolution != null)
 								{
-									dummyDTE.Dispose();
+									dummySolution.Dispose();
 								}
 							}
 
@@ -533,7 +531,7 @@ namespace ToolboxInstaller
 					}
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				retval = 1;
 			}
