@@ -27,7 +27,7 @@ namespace ToolboxInstaller
 
         int IOleMessageFilter.HandleInComingCall(int dwCallType, IntPtr hTaskCaller, int dwTickCount, IntPtr lpInterfaceInfo)
         {
-            return 0;
+            return (int)SERVERCALL.SERVERCALL_ISHANDLED;
         }
 
 

@@ -125,7 +125,7 @@ namespace ToolboxInstaller
 			Microsoft.Win32.RegistryKey vsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(VSIntegrationDotNet.cVisualStudioBaseKeyPath + visualStudioVersion);
 			if (vsKey != null)
 			{
-				documentsPathForVS = vsKey.GetValue("VisualStudioLocation") as String;
+				documentsPathForVS = vsKey.GetValue(VSIntegrationDotNet.cVisualStudioDocumentsPathValueName) as String;
 				vsKey.Close();
 			}
 			return documentsPathForVS;
@@ -231,40 +231,40 @@ namespace ToolboxInstaller
 					{
 						case "2003":
 						case "7.1":
-							dteShortVersion = "7.1";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2003;
 							break;
 						case "2005":
 						case "8.0":
-							dteShortVersion = "8.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2005;
 							break;
 						// With VS2008 we switched to short version numbers for the DTE
 						case "2008":
 						case "9.0":
-							dteShortVersion = "9.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2008;
 							break;
 						case "2010":
 						case "10.0":
-							dteShortVersion = "10.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2010;
 							break;
 						case "2012":
 						case "11.0":
-							dteShortVersion = "11.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2012;
 							break;
 						case "2013":
 						case "12.0":
-							dteShortVersion = "12.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2013;
 							break;
 						case "2015":
 						case "14.0":
-							dteShortVersion = "14.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2015;
 							break;
 						case "2017":
 						case "15.0":
-							dteShortVersion = "15.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2017;
 							break;
 						case "2019":
 						case "16.0":
-							dteShortVersion = "16.0";
+							dteShortVersion = VSIntegrationDotNet.cVisualStudioVersion_2019;
 							break;
 						default:
 							return 1;
@@ -317,11 +317,11 @@ namespace ToolboxInstaller
 						// not reported as an error.
 						return 0;
 					}
-					if (visualStudioVersion == "8.0")
+					if (visualStudioVersion == VSIntegrationDotNet.cVisualStudioVersion_2005)
 					{
 						// for VS2005, we want to disable the "VS running as Admin" dialog
-						oldSettingsValue = visualStudioKey.GetValue("ShowWindowsAdminDlg");
-						visualStudioKey.SetValue("ShowWindowsAdminDlg", 0, RegistryValueKind.DWord);
+						oldSettingsValue = visualStudioKey.GetValue(VSIntegrationDotNet.cShowDialogRegKeyValue);
+						visualStudioKey.SetValue(VSIntegrationDotNet.cShowDialogRegKeyValue, 0, RegistryValueKind.DWord);
 						// The original value is remembered so that the finally block can restore
 						// it, or delete it if it was absent.
 						needToRestoreSettings = true;
@@ -342,8 +342,8 @@ namespace ToolboxInstaller
 
 				// Versions at or above 12.0, plus 7.1, use the direct toolbox automation path. The
 				// versions in between use the Controls-folder path in the else branch.
-				bool isGreaterThanOrEqualTo2013 = (new System.Version(visualStudioVersion)).CompareTo(new System.Version("12.0")) >= 0;
-				if (visualStudioVersion == "7.1" || isGreaterThanOrEqualTo2013)
+				bool isGreaterThanOrEqualTo2013 = (new System.Version(visualStudioVersion)).CompareTo(new System.Version(VSIntegrationDotNet.cVisualStudioVersion_2013)) >= 0;
+				if (visualStudioVersion == VSIntegrationDotNet.cVisualStudioVersion_2003 || isGreaterThanOrEqualTo2013)
 				{
 					// Opens the Properties window first, which the direct path relies on before
 					// the toolbox tab is accessed.
@@ -553,11 +553,11 @@ namespace ToolboxInstaller
 						{
 							if (oldSettingsValue != null)
 							{
-								visualStudioKey.SetValue("ShowWindowsAdminDlg", oldSettingsValue);
+								visualStudioKey.SetValue(VSIntegrationDotNet.cShowDialogRegKeyValue, oldSettingsValue);
 							}
 							else
 							{
-								visualStudioKey.DeleteValue("ShowWindowsAdminDlg", false);
+								visualStudioKey.DeleteValue(VSIntegrationDotNet.cShowDialogRegKeyValue, false);
 							}
 						}
 					}
